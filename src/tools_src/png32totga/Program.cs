@@ -46,8 +46,8 @@ namespace png32totga {
 	}
 
 	class PacketWriter {
-		public static void Write32(BinaryWriter fs, Color clr) {
-			fs.Write(clr.B); fs.Write(clr.G); fs.Write(clr.R); fs.Write(clr.A);
+		public static void Write32(BinaryWriter wr, Color clr) {
+			wr.Write(clr.B); wr.Write(clr.G); wr.Write(clr.R); wr.Write(clr.A);
 		}
 		public static void WritePacket(BinaryWriter wr, PacketRaw o) {
 			if( 0 == o.pixels.Count ) return;
